@@ -122,7 +122,7 @@ namespace SslChain.Tests
 
                 Assert.Equal(0, fixer.RemoveConflictRoots(new List<X509Certificate2>(), backup).Checked);
                 Assert.Contains("未选择要删除的冲突根。", log);
-                Assert.Equal(TestPki.ReadAutoUpdate(), pki.AutoUpdateBefore);
+                Assert.Equal(pki.AutoUpdateBefore, TestPki.ReadAutoUpdate());
 
                 Assert.Equal(2, fixer.RemoveConflictRoots(found, backup).Fixed);
                 foreach (var r in roots)
