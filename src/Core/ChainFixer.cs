@@ -127,9 +127,9 @@ namespace SslChain.Core
                     {
                         if (string.Equals(d.Thumbprint, top.Thumbprint))
                             continue;  // 跳过链顶端证书自身
-                        if (d.Subject == d.Issuer)  // 自签根 → 视为根证书，安装到受信任根存储
+                        if (d.Subject == d.Issuer)  // 自签根 → 确为本链签发者时才视为根证书，安装到受信任根存储
                         {
-                            if (CertStore.AddToStore(d, StoreName.Root))
+                            if (SignsChain(top, downloaded, d) && CertStore.AddToStore(d, StoreName.Root))
                             {
                                 anyAdded = true;
                                 L("已安装根证书: " + d.Subject);
@@ -150,15 +150,37 @@ namespace SslChain.Core
             return anyAdded;
         }
 
-        // 根证书不受信任（UNTRUSTED_ROOT）：把链的顶端元素（自签根）安装到 ROOT 存储，
+        // 下载的自签根是否签发了本链：借下载的证书从链顶端重新建链，须到达该根且各级签名有效
+        private static bool SignsChain(X509Certificate2 top, List<X509Certificate2> downloaded, X509Certificate2 root)
+        {
+            var chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.ExtraStore.AddRange(downloaded.ToArray());
+            try
+            {
+                chain.Build(top);
+                var last = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
+                return last.Thumbprint == root.Thumbprint && SignaturesValid(chain);
+            }
+            finally { chain.Reset(); }
+        }
+
+        private static bool SignaturesValid(X509Chain chain)
+        {
+            foreach (var st in chain.ChainStatus)
+                if ((st.Status & X509ChainStatusFlags.NotSignatureValid) != 0) return false;
+            return true;
+        }
+
+        // 根证书不受信任（UNTRUSTED_ROOT）：链的顶端元素（自签根）确实签发了本链时，安装到 ROOT 存储，
         // 由外层重新建链验证。
         private bool FixUntrustedRoot(X509Chain chain, string name)
         {
             int n = chain.ChainElements.Count;
             if (n == 0) return false;
             var rootElem = chain.ChainElements[n - 1].Certificate;
-            if (rootElem.Subject != rootElem.Issuer)
-                return false;  // 顶端不是自签根 → 无法补全
+            if (rootElem.Subject != rootElem.Issuer || !SignaturesValid(chain))
+                return false;  // 顶端不是自签根，或它没有签发本链 → 无法补全
             try
             {
                 if (CertStore.AddToStore(rootElem, StoreName.Root))

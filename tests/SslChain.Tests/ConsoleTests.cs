@@ -41,10 +41,21 @@ namespace SslChain.Tests
                 pki.Make("lost");
                 CertStore.AddToStore(pki.Make("orphan", issuer: "lost", leaf: true, aia: pki.Url("gone.cer")), StoreName.My);
                 CertStore.AddToStore(pki.Make("self", leaf: true), StoreName.My);
+                // Roots under the issuer's name but with another key: one served by AIA, one already in CA.
+                pki.Make("rootC");
+                var servedRoot = pki.Make("servedRoot", subject: "/CN=rootC " + pki.Tag);
+                pki.Make("interC", issuer: "rootC", aia: pki.Url("servedRoot.cer"));
+                CertStore.AddToStore(pki.Make("leafC", issuer: "interC", leaf: true, aia: pki.Url("interC.cer")), StoreName.My);
+                pki.Make("rootD");
+                var caRoot = pki.Make("caRoot", subject: "/CN=rootD " + pki.Tag);
+                CertStore.AddToStore(caRoot, StoreName.CertificateAuthority);
+                CertStore.AddToStore(pki.Make("leafD", issuer: "rootD", leaf: true), StoreName.My);
 
                 string output = TestPki.RunSslChain("fix");
 
-                Assert.Contains("结果：检查 3，修复 2，失败 1。", output);
+                Assert.Contains("结果：检查 5，修复 2，失败 3。", output);
+                Assert.False(TestPki.InStore(servedRoot, StoreName.Root));
+                Assert.False(TestPki.InStore(caRoot, StoreName.Root));
                 Assert.Contains("iisreset", output);
                 Assert.True(TestPki.InStore(interA, StoreName.CertificateAuthority));
                 Assert.True(TestPki.InStore(interB, StoreName.CertificateAuthority));
