@@ -652,8 +652,9 @@ namespace SslChain.UI
                         cleanup = () => SetButtonsEnabled(true);
                     }
                     // This marshals to the UI thread. If the form has been closed by then,
-                    // BeginInvoke throws on this background thread.
-                    BeginInvoke(cleanup);
+                    // BeginInvoke throws; there are no buttons left to re-enable.
+                    try { BeginInvoke(cleanup); }
+                    catch (InvalidOperationException) { }
                 }
             });
             // A background thread does not keep the process alive, so closing the window can cut
@@ -682,10 +683,11 @@ namespace SslChain.UI
         private void AppendLog(string msg)
         {
             // Callable from any thread; the call re-posts itself to the UI thread so lines keep
-            // the order in which they were posted.
+            // the order in which they were posted. Once the window is closed the line is dropped.
             if (_logBox.InvokeRequired)
             {
-                _logBox.BeginInvoke((Action<string>)AppendLog, new object[] { msg });
+                try { _logBox.BeginInvoke((Action<string>)AppendLog, new object[] { msg }); }
+                catch (InvalidOperationException) { }
                 return;
             }
             string line = DateTime.Now.ToString("HH:mm:ss ") + msg;
