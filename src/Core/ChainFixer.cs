@@ -19,7 +19,7 @@ namespace SslChain.Core
             _log = logger ?? (m => { });
         }
 
-        private void L(string msg) { _log(msg); }
+        private void Log(string msg) { _log(msg); }
 
         // 通用修复：逐个处理非自签证书，统计检查 / 已修复 / 失败数
         public FixResult FixGeneric(IEnumerable<X509Certificate2> certs)
@@ -35,7 +35,7 @@ namespace SslChain.Core
                 catch (Exception ex)
                 {
                     r.Failed++;
-                    L("处理出错: " + disp + " - " + ex.Message);
+                    Log("处理出错: " + disp + " - " + ex.Message);
                 }
             }
             return r;
@@ -58,8 +58,8 @@ namespace SslChain.Core
                         var missing = ChainChecker.GetMissingIntermediates(chain);
                         if (missing.Count == 0)
                         {
-                            if (round == 1) L("已完整，无需修复: " + name);               // 初始即完整
-                            else { r.Fixed++; L("修复成功，链已完整: " + name); }          // 修复后达到完整
+                            if (round == 1) Log("已完整，无需修复: " + name);               // 初始即完整
+                            else { r.Fixed++; Log("修复成功，链已完整: " + name); }          // 修复后达到完整
                             return;  // 结束循环，绝不继续往下
                         }
                         // 建链成功但 missing 非空：PARTIAL_CHAIN 补全
@@ -70,7 +70,7 @@ namespace SslChain.Core
                             if (CertStore.AddToStore(m, target))
                             {
                                 addedAny = true;
-                                L((target == StoreName.Root)
+                                Log((target == StoreName.Root)
                                     ? "已安装根证书: " + m.Subject
                                     : "已安装中间证书(此前不在本机存储): " + m.Subject);
                             }
@@ -113,7 +113,7 @@ namespace SslChain.Core
             var urls = AiaDownloader.ExtractCaIssuerUrls(top);
             if (urls.Count == 0)
             {
-                L("链顶端证书无 AIA，无法自动下载上级（可用「导入中间证书」手动补）: "
+                Log("链顶端证书无 AIA，无法自动下载上级（可用「导入中间证书」手动补）: "
                     + CertNaming.GetDisplayName(top) + " <- " + name);
                 return false;
             }
@@ -132,7 +132,7 @@ namespace SslChain.Core
                             if (SignsChain(top, downloaded, d) && CertStore.AddToStore(d, StoreName.Root))
                             {
                                 anyAdded = true;
-                                L("已安装根证书: " + d.Subject);
+                                Log("已安装根证书: " + d.Subject);
                             }
                         }
                         else  // 非自签 → 中间证书，安装到「中间证书颁发机构」存储
@@ -140,12 +140,12 @@ namespace SslChain.Core
                             if (CertStore.AddToStore(d, StoreName.CertificateAuthority))
                             {
                                 anyAdded = true;
-                                L("已安装中间证书: " + d.Subject);
+                                Log("已安装中间证书: " + d.Subject);
                             }
                         }
                     }
                 }
-                catch (Exception ex) { L("下载失败: " + url + ": " + ex.Message); }
+                catch (Exception ex) { Log("下载失败: " + url + ": " + ex.Message); }
             }
             return anyAdded;
         }
@@ -185,11 +185,11 @@ namespace SslChain.Core
             {
                 if (CertStore.AddToStore(rootElem, StoreName.Root))
                 {
-                    L("已安装根证书: " + rootElem.Subject);
+                    Log("已安装根证书: " + rootElem.Subject);
                     return true;  // 已补全，让外层重新验证
                 }
             }
-            catch (Exception ex) { L("安装根证书失败: " + rootElem.Subject + ": " + ex.Message); }
+            catch (Exception ex) { Log("安装根证书失败: " + rootElem.Subject + ": " + ex.Message); }
             return false;
         }
 
@@ -208,12 +208,12 @@ namespace SslChain.Core
                     if (missing.Count == 0)
                     {
                         r.Fixed++;
-                        L("修复成功，链已完整: " + name);
+                        Log("修复成功，链已完整: " + name);
                     }
                     else
                     {
                         r.Failed++;
-                        L("链仍依赖不在本机存储的中间证书: " + name);
+                        Log("链仍依赖不在本机存储的中间证书: " + name);
                     }
                     return;
                 }
@@ -222,11 +222,11 @@ namespace SslChain.Core
                 foreach (var s in chain.ChainStatus) all |= s.Status;
                 r.Failed++;
                 if ((all & X509ChainStatusFlags.PartialChain) != 0)
-                    L("仍缺中间证书: " + name + "（AIA 下载失败或无 AIA，可手动导入中间证书）");
+                    Log("仍缺中间证书: " + name + "（AIA 下载失败或无 AIA，可手动导入中间证书）");
                 else if ((all & X509ChainStatusFlags.UntrustedRoot) != 0)
-                    L("根证书仍不受信任: " + name);
+                    Log("根证书仍不受信任: " + name);
                 else
-                    L("无法自动修复: " + name + " - " + FlagsText(all));
+                    Log("无法自动修复: " + name + " - " + FlagsText(all));
             }
             finally { chain.Reset(); }
         }
@@ -254,7 +254,7 @@ namespace SslChain.Core
             var r = new FixResult();
             if (roots == null || roots.Count == 0)
             {
-                L("未选择要删除的冲突根。");
+                Log("未选择要删除的冲突根。");
                 return r;
             }
             if (!Directory.Exists(backupDir)) Directory.CreateDirectory(backupDir);
@@ -266,20 +266,20 @@ namespace SslChain.Core
                 {
                     string bak = Path.Combine(backupDir, "root_" + c.Thumbprint + ".cer");
                     File.WriteAllBytes(bak, c.Export(X509ContentType.Cert));
-                    L("已备份根证书: " + bak);
+                    Log("已备份根证书: " + bak);
                     CertStore.RemoveFromStore(c, StoreName.Root);
-                    L("已删除冲突根: " + c.Subject);
+                    Log("已删除冲突根: " + c.Subject);
                     r.Fixed++;
                 }
                 catch (Exception ex)
                 {
                     r.Failed++;
-                    L("删除冲突根失败: " + c.Subject + ": " + ex.Message);
+                    Log("删除冲突根失败: " + c.Subject + ": " + ex.Message);
                 }
             }
 
-            try { RootAutoUpdate.Disable(); L("已禁用根证书自动更新。"); }
-            catch (Exception ex) { L("禁用根证书自动更新失败: " + ex.Message); }
+            try { RootAutoUpdate.Disable(); Log("已禁用根证书自动更新。"); }
+            catch (Exception ex) { Log("禁用根证书自动更新失败: " + ex.Message); }
             return r;
         }
 
@@ -287,7 +287,7 @@ namespace SslChain.Core
         public FixResult RestoreRoots(string backupDir)
         {
             var r = new FixResult();
-            if (!Directory.Exists(backupDir)) { L("无备份目录，无可回滚内容。"); return r; }
+            if (!Directory.Exists(backupDir)) { Log("无备份目录，无可回滚内容。"); return r; }
             var files = Directory.GetFiles(backupDir, "root_*.cer");
             foreach (var f in files)
             {
@@ -296,10 +296,10 @@ namespace SslChain.Core
                 {
                     var c = new X509Certificate2(f);
                     if (CertStore.AddToStore(c, StoreName.Root))
-                        L("已恢复根证书: " + c.Subject);
+                        Log("已恢复根证书: " + c.Subject);
                     r.Fixed++;
                 }
-                catch (Exception ex) { r.Failed++; L("恢复失败: " + f + ": " + ex.Message); }
+                catch (Exception ex) { r.Failed++; Log("恢复失败: " + f + ": " + ex.Message); }
             }
             return r;
         }
