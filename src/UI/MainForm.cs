@@ -633,9 +633,6 @@ namespace SslChain.UI
             AppendLog("=== 开始: " + actionName + " ===");
             Thread thread = new Thread(delegate()
             {
-                // cleanup is never assigned before this point, so the buttons are always
-                // re-enabled when the worker finishes.
-                Action cleanup = null;
                 try
                 {
                     work();
@@ -647,13 +644,9 @@ namespace SslChain.UI
                 finally
                 {
                     AppendLog("=== 完成: " + actionName + " ===");
-                    if (cleanup == null)
-                    {
-                        cleanup = () => SetButtonsEnabled(true);
-                    }
                     // This marshals to the UI thread. If the form has been closed by then,
                     // BeginInvoke throws; there are no buttons left to re-enable.
-                    try { BeginInvoke(cleanup); }
+                    try { BeginInvoke((Action)(() => SetButtonsEnabled(true))); }
                     catch (InvalidOperationException) { }
                 }
             });
