@@ -370,16 +370,15 @@ namespace SslChain.UI
                 // state the worker still owns.
                 int fixedCount = result.Fixed;
                 int failedCount = result.Failed;
-                List<ConflictRoot> conflictList = conflicts;
                 // Conflict roots take priority over the summary message. When any are found, the
                 // fix counts are only logged and the confirmation dialog is shown instead.
                 BeginInvoke((Action)(delegate
                 {
                     LoadLocalCerts();
-                    if (conflictList != null)
+                    if (conflicts != null)
                     {
-                        AppendLog("检测到可能的冲突根 " + conflictList.Count + " 个（最短链问题），请确认是否删除。");
-                        ShowConflictRootDialog(conflictList);
+                        AppendLog("检测到可能的冲突根 " + conflicts.Count + " 个（最短链问题），请确认是否删除。");
+                        ShowConflictRootDialog(conflicts);
                     }
                     else if (fixedCount > 0)
                     {
@@ -528,7 +527,7 @@ namespace SslChain.UI
                 string pem = BuildFullChainPem(item.Certificate);
                 // UTF-8 is written without a BOM, since many PEM consumers reject a leading
                 // byte-order mark.
-                File.WriteAllText(dlg.FileName, pem, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(dlg.FileName, pem, new UTF8Encoding(false));
                 AppendLog("已导出完整链: " + dlg.FileName);
                 MessageBox.Show(this, "导出成功: " + dlg.FileName, "sslchain");
             }
