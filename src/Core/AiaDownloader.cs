@@ -121,8 +121,7 @@ namespace SslChain.Core
                 byte[] buf = new byte[8192];
                 int read;
                 while ((read = inStream.Read(buf, 0, buf.Length)) > 0) ms.Write(buf, 0, read);
-                byte[] m = ms.ToArray();
-                return PemUtil.ParseAnyCertBytes(m);
+                return PemUtil.ParseAnyCertBytes(ms.ToArray());
             }
         }
     }

@@ -25,10 +25,7 @@ namespace SslChain.Core
                 // still counts as a missing intermediate.
                 bool missingMid = built && GetMissingIntermediates(chain).Count > 0;
                 if (built && !missingMid) return ChainState.Ok;
-                if (built)
-                {
-                    if (missingMid) return ChainState.MissingIntermediate;
-                }
+                if (missingMid) return ChainState.MissingIntermediate;
 
                 X509ChainStatusFlags flags = X509ChainStatusFlags.NoError;
                 foreach (X509ChainStatus s in chain.ChainStatus) flags |= s.Status;

@@ -42,9 +42,9 @@ namespace SslChain.Core
                         ConflictRoot cr = new ConflictRoot();
                         cr.Root = root;
                         cr.CrossCert = cross;
-                        cr.RootName = SslChain.Core.CertNaming.GetDisplayName(root);
+                        cr.RootName = CertNaming.GetDisplayName(root);
                         // Falls back to the full issuer DN when it has no CN.
-                        cr.CrossIssuerName = SslChain.Core.CertNaming.GetNameComponent(cross.Issuer, "CN");
+                        cr.CrossIssuerName = CertNaming.GetNameComponent(cross.Issuer, "CN");
                         if (string.IsNullOrEmpty(cr.CrossIssuerName)) cr.CrossIssuerName = cross.Issuer;
                         results.Add(cr);
                     }

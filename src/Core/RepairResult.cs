@@ -1,8 +1,7 @@
 namespace SslChain.Core
 {
     /// <summary>
-    /// Counters and outcome of one repair run; the shown code only declares the fields and assigns
-    /// no meaning to them.
+    /// Counters and outcome of one repair run.
     /// </summary>
     public sealed class RepairResult
     {
